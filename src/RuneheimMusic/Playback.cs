@@ -13,10 +13,10 @@ namespace RuneheimMusic
     [HarmonyPatch]
     public static class Playback
     {
-        static readonly AccessTools.FieldRef<MusicMan, MusicMan.NamedMusic> Queued = AccessTools.FieldRefAccess<MusicMan, MusicMan.NamedMusic>("m_queuedMusic");
-        static readonly AccessTools.FieldRef<MusicMan, MusicMan.NamedMusic> Current = AccessTools.FieldRefAccess<MusicMan, MusicMan.NamedMusic>("m_currentMusic");
-        static readonly AccessTools.FieldRef<MusicMan, bool> Stopping = AccessTools.FieldRefAccess<MusicMan, bool>("m_stopMusic");
-        static readonly AccessTools.FieldRef<MusicMan, AudioSource> Source = AccessTools.FieldRefAccess<MusicMan, AudioSource>("m_musicSource");
+        internal static readonly AccessTools.FieldRef<MusicMan, MusicMan.NamedMusic> Queued = AccessTools.FieldRefAccess<MusicMan, MusicMan.NamedMusic>("m_queuedMusic");
+        internal static readonly AccessTools.FieldRef<MusicMan, MusicMan.NamedMusic> Current = AccessTools.FieldRefAccess<MusicMan, MusicMan.NamedMusic>("m_currentMusic");
+        internal static readonly AccessTools.FieldRef<MusicMan, bool> Stopping = AccessTools.FieldRefAccess<MusicMan, bool>("m_stopMusic");
+        internal static readonly AccessTools.FieldRef<MusicMan, AudioSource> Source = AccessTools.FieldRefAccess<MusicMan, AudioSource>("m_musicSource");
         static readonly AccessTools.FieldRef<MusicMan, float> VanillaVol = AccessTools.FieldRefAccess<MusicMan, float>("m_currentMusicVol");
         static readonly AccessTools.FieldRef<MusicMan, float> VanillaMusicVol = AccessTools.FieldRefAccess<MusicMan, float>("m_musicVolume");
         static readonly AccessTools.FieldRef<MusicMan, float> CombatTimer = AccessTools.FieldRefAccess<MusicMan, float>("m_combatTimer");
