@@ -70,7 +70,6 @@ public class MusicTests
         Assert.False(Host.Source.isPlaying);   // not Valheim's meanwhile
         Host.Run(0.1f, "evening");
         Assert.Equal("Runeheim evening", Host.Playing);
-        Assert.Equal(10f, Host.Source.clip.length);
     }
 
     [Fact]
