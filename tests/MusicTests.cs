@@ -114,7 +114,7 @@ public class MusicTests
             Assert.Equal("Runeheim meadows", Host.Playing);
             Assert.InRange(Host.Music.m_currentMusicVol, 0.4f, 0.55f);
             Host.Run(4, "meadows");
-            Assert.Equal(0.8f, Host.Music.m_currentMusicVol, 4);
+            Assert.Equal(Host.Music.m_currentMusicVolMax, Host.Music.m_currentMusicVol, 4);
             Assert.Equal(Utils.SmoothStep(0f, 1f, 0.8f) * 0.5f * 0.8f, Host.Source.volume, 4);
         }
         finally { Plugin.Level.Value = 100f; }
